@@ -170,6 +170,7 @@ namespace ObteRel {
         foreach (App app in Apps) { Target target; if (!found.TryGetValue(app.Id, out target)) target = FromShell(windowsApps, app); if (target != null) found[app.Id] = target; }
       } catch (TargetInvocationException) { }
       catch (COMException) { }
+      catch (NotImplementedException) { }
       finally { Release(windowsApps); Release(shell); }
       foreach (App app in Apps) {
         Target target = null;
@@ -249,7 +250,7 @@ namespace ObteRel {
         string shownModel = string.IsNullOrWhiteSpace(model) ? "站点模型列表中的模型 ID" : ProviderTemplate.ModelId(model);
         return app.Guide.Replace("{endpoint}", endpoint).Replace("{model}", shownModel);
       }
-      if (actionId == "download") {
+      if (actionId == "download" || actionId == "install") {
         var downloadStart = new ProcessStartInfo(app.Download) { UseShellExecute = true };
         using (Process.Start(downloadStart)) { }
         return "已打开 " + app.Title + " 官方网站。";

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
@@ -177,7 +179,7 @@ internal sealed class ToolboxAccount : IDisposable {
     }
   }
 
-  private static string Value(Dictionary<string, object> data, string key) {
+  internal static string Value(Dictionary<string, object> data, string key) {
     object o;
     return data.TryGetValue(key, out o) ? Convert.ToString(o, CultureInfo.InvariantCulture) ?? "" : "";
   }
@@ -477,5 +479,79 @@ internal sealed class ToolboxAccount : IDisposable {
   }
 
   public void Dispose() { Cancel(); http.Dispose(); }
+}
+
+internal static class Program {
+  [STAThread]
+  private static void Main(string[] args) {
+    Application.EnableVisualStyles();
+    Application.SetCompatibleTextRenderingDefault(false);
+    // The optional first argument is the user's site, its home page or installer link.
+    Application.Run(new MainWindow(args.Length > 0 ? args[0] : ProviderTemplate.OfficialSite));
+  }
+}
+
+internal sealed class MainWindow : Form {
+  private readonly WebView2 view = new WebView2 { Dock = DockStyle.Fill };
+  private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 2097152 };
+  private readonly ToolboxAccount account;
+
+  internal MainWindow(string site) {
+    string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalritra", "AppCenter");
+    Text = "应用中心"; ClientSize = new System.Drawing.Size(1000, 720);
+    Controls.Add(view);
+    account = new ToolboxAccount(data, site, null, OpenBrowser, () => Post(new { type = "account", account = account.Snapshot() }));
+    FormClosed += (sender, e) => account.Dispose();
+    Load += async (sender, e) => {
+      await view.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, Path.Combine(data, "WebView2")));
+      view.CoreWebView2.WebMessageReceived += OnMessage;
+      using (var reader = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("ObteRel.index.html")))
+        view.CoreWebView2.NavigateToString(reader.ReadToEnd().Replace("\"{{site}}\"", json.Serialize(site)));
+    };
+  }
+
+  private void Post(object message) { view.CoreWebView2.PostWebMessageAsJson(json.Serialize(message)); }
+
+  private void OpenBrowser(string url) {
+    // Where the shell can't open the address, the page shows it as a link, so pairing goes on.
+    try { using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } }
+    catch (Win32Exception) { Post(new { type = "open", url }); }
+  }
+
+  private async void OnMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
+    try { Post(await Answer(json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson))); }
+    catch (Exception ex) { Post(new { type = "error", text = ex.Message }); }
+  }
+
+  private async Task<object> Answer(Dictionary<string, object> message) {
+    Func<string, string> field = key => ToolboxAccount.Value(message, key);
+    string type = field("type"), app = field("app"), action = field("action"), site = field("site"), model = field("model");
+    switch (type) {
+      case "apps": return new { type, apps = DesktopCatalog.GetApps() };
+      case "action":
+        if (action == "configure" && app == "ccswitch") {
+          PackagedSwitch.Launch(ProviderTemplate.ImportLink(site, model));
+          return new { type = "result", text = "已将供应商交给 CC Switch 导入。请在 CC Switch 中编辑该供应商，把个人 API Key 填入 API Key 框后启用。" };
+        }
+        if (action == "configure" && app == "codex") {
+          bool written = false;
+          await account.Operate(ct => account.Apply(model, (s, m, key) => { ToolboxCodex.Apply(s, m, key); written = true; }, ct));
+          // Operate swallows a user's cancel, so success is reported only when the sink ran.
+          return written ? new { type = "result", text = "已将当前密钥和模型写入 Codex 配置。" } : (object)new { type = "account", account = account.Snapshot() };
+        }
+        return new { type = "result", text = DesktopCatalog.RunAction(app, action, site, model) };
+      case "state": break;
+      case "login": await account.Operate(ct => account.Login(site, ct)); break;
+      case "cancel": account.Cancel(); break;
+      case "reopen": account.Reopen(); break;
+      case "refresh": await account.Operate(ct => account.Refresh(null, ct)); break;
+      case "key": await account.Operate(ct => account.Refresh(field("id"), ct)); break;
+      case "create": await account.Operate(ct => account.Create(field("name"), ct)); break;
+      case "model": account.SelectModel(field("value")); break;
+      case "logout": await account.Operate(account.Logout); break;
+      default: throw new ArgumentException("未知的消息类型。");
+    }
+    return new { type = "account", account = account.Snapshot() };
+  }
 }
 }

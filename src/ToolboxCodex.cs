@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -32,6 +33,38 @@ namespace ObteRel {
    value.AddAccessRule(system);return value;
   }
   sealed class Edit {public int Start;public int Length;public string Text;}
+  /// <summary>
+  /// Sets the root model_provider and model and the provider's table, changing only those values'
+  /// spans; every other byte stays. A key the edit can't place (inline or dotted) throws.
+  /// </summary>
+  internal static string Update(string text,string site,string model,string secret){
+   var document=Toml.Parse(text);if(document.HasErrors)throw new InvalidDataException("config.toml 格式错误。");
+   var root=Toml.ToModel(document);string newline=text.Contains("\r\n")?"\r\n":"\n";var edits=new List<Edit>();
+   // Root keys count only before the first table, so a missing one goes after the last root key.
+   int rootEnd=document.KeyValues.ChildrenCount==0?0:document.KeyValues.GetChild(document.KeyValues.ChildrenCount-1).Span.End.Offset+1;
+   Set(edits,text,newline,root,document.KeyValues,rootEnd,"model_provider",ProviderId);Set(edits,text,newline,root,document.KeyValues,rootEnd,"model",model);
+   var values=new[]{"name",ProviderTemplate.ProviderName,"base_url",site+"/v1","wire_api","responses","experimental_bearer_token",secret};
+   var table=document.Tables.OfType<TableSyntax>().FirstOrDefault(t=>t.Name.DotKeys.ChildrenCount==1&&KeyPart(t.Name.Key)=="model_providers"&&KeyPart(t.Name.DotKeys.GetChild(0).Key)==ProviderId);
+   var provider=Child(Child(root,"model_providers"),ProviderId);
+   if(table!=null)for(int i=0;i<values.Length;i+=2)Set(edits,text,newline,provider,table.Items,table.Span.End.Offset+1,values[i],values[i+1]);
+   else if(provider!=null)throw new InvalidDataException("无法放置现有的供应商定义。");
+   else{
+    var block=new StringBuilder(text.Length==0?"":text.EndsWith("\n")?newline:newline+newline).Append("[model_providers.").Append(ProviderId).Append("]").Append(newline);
+    for(int i=0;i<values.Length;i+=2)block.Append(values[i]).Append(" = ").Append(Literal(values[i+1])).Append(newline);
+    edits.Add(new Edit{Start=text.Length,Text=block.ToString()});
+   }
+   // Edits apply from the end, so earlier offsets stay valid; OrderBy is stable, so inserts at one
+   // offset keep their order.
+   var result=new StringBuilder(text);
+   foreach(var edit in edits.OrderBy(e=>e.Start).Reverse())result.Remove(edit.Start,edit.Length).Insert(edit.Start,edit.Text);
+   return result.ToString();
+  }
+  static void Set(List<Edit> edits,string text,string newline,TomlTable model,SyntaxList<KeyValueSyntax> items,int end,string key,string value){
+   var line=items.FirstOrDefault(kv=>kv.Key.DotKeys.ChildrenCount==0&&KeyPart(kv.Key.Key)==key);
+   if(line!=null){edits.Add(new Edit{Start=line.Value.Span.Offset,Length=line.Value.Span.Length,Text=Literal(value)});return;}
+   if(model!=null&&model.ContainsKey(key))throw new InvalidDataException("无法放置现有的 "+key+" 定义。");
+   edits.Add(new Edit{Start=end,Text=(end>0&&text[end-1]!='\n'?newline:"")+key+" = "+Literal(value)+newline});
+  }
   public static void Apply(string site,string model,string secret){
    site=ToolboxAccount.Site(site);model=ProviderTemplate.ModelId(model);
    if(string.IsNullOrWhiteSpace(secret)||secret.Any(char.IsControl))throw new ArgumentException("当前密钥无效，请刷新账户。");
