@@ -251,8 +251,7 @@ namespace ObteRel {
         return app.Guide.Replace("{endpoint}", endpoint).Replace("{model}", shownModel);
       }
       if (actionId == "download" || actionId == "install") {
-        var downloadStart = new ProcessStartInfo(app.Download) { UseShellExecute = true };
-        using (Process.Start(downloadStart)) { }
+        using (Process.Start(new ProcessStartInfo(app.Download) { UseShellExecute = true })) { }
         return "已打开 " + app.Title + " 官方网站。";
       }
       if (actionId != "open") throw new ArgumentException("该应用不支持此操作。");

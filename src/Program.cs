@@ -356,16 +356,14 @@ internal sealed class ToolboxAccount : IDisposable {
 
   internal async Task Refresh(string wantedId, CancellationToken ct) {
     ClearKey();
-    var userResponse = await Api("me", null, ct);
-    Dictionary<string, object> user = Obj(userResponse, "user");
+    Dictionary<string, object> user = Obj(await Api("me", null, ct), "user");
     // If the bearer now maps to a different user, the stored session is discarded rather than
     // mixed with another account's keys.
     if (Id(user) != session.UserId) { Forget(); throw new InvalidOperationException("站点账号已变更，请重新配对。"); }
     var all = new List<KeyInfo>();
     int seen = 0;
     for (int page = 1; ; page++) {
-      var response = await Api("keys?page=" + page + "&page_size=100", null, ct);
-      Dictionary<string, object> result = response;
+      Dictionary<string, object> result = await Api("keys?page=" + page + "&page_size=100", null, ct);
       int pageRows = 0;
       foreach (Dictionary<string, object> k in Rows(result, "items")) {
         pageRows++;
@@ -400,15 +398,13 @@ internal sealed class ToolboxAccount : IDisposable {
       return;
     }
 
-    var revealResponse = await Api("keys/" + selected.id + "/reveal", new { }, ct);
-    Dictionary<string, object> reveal = revealResponse;
+    Dictionary<string, object> reveal = await Api("keys/" + selected.id + "/reveal", new { }, ct);
     if (Id(reveal) != selected.id) throw new InvalidDataException("站点响应中的密钥编号不匹配。");
     string key = Text(reveal, "key", 4096);
     if (!key.StartsWith("sk-", StringComparison.Ordinal) || key.Any(char.IsWhiteSpace) || key.Length < 8) throw new InvalidDataException("站点返回的密钥格式错误。");
     var available = new List<string>();
     try {
-      var modelsResponse = await Request(session.Site, "/v1/models", key, null, ct);
-      Dictionary<string, object> catalog = modelsResponse;
+      Dictionary<string, object> catalog = await Request(session.Site, "/v1/models", key, null, ct);
       foreach (Dictionary<string, object> m in Rows(catalog, "data")) {
         string id = Value(m, "id"); try { id = ProviderTemplate.ModelId(id); } catch (ArgumentException) { continue; }
         if (!available.Contains(id)) available.Add(id);
@@ -442,8 +438,7 @@ internal sealed class ToolboxAccount : IDisposable {
     if (session.CreateName != name || string.IsNullOrEmpty(session.CreateId)) {
       session.CreateId = Guid.NewGuid().ToString("N"); session.CreateName = name; Save();
     }
-    var createResponse = await Api("keys", new { name = name, client_request_id = session.CreateId }, ct);
-    Dictionary<string, object> created = createResponse;
+    Dictionary<string, object> created = await Api("keys", new { name = name, client_request_id = session.CreateId }, ct);
     string createdId = Id(created);
     await Refresh(createdId, ct);
     // The idempotency id is cleared only after the new key is revealed and selected.

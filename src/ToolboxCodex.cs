@@ -29,8 +29,7 @@ namespace ObteRel {
    // Inherited rules are dropped, so only the current user and SYSTEM keep access.
    var value=new FileSecurity();value.SetAccessRuleProtection(true,false);
    using(var identity=WindowsIdentity.GetCurrent())value.AddAccessRule(new FileSystemAccessRule(identity.User,FileSystemRights.FullControl,AccessControlType.Allow));
-   var system=new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),FileSystemRights.FullControl,AccessControlType.Allow);
-   value.AddAccessRule(system);return value;
+   value.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),FileSystemRights.FullControl,AccessControlType.Allow));return value;
   }
   sealed class Edit {public int Start;public int Length;public string Text;}
   /// <summary>
