@@ -194,8 +194,8 @@ namespace ObteRel {
     private static Target CodexCli(App app) {
       string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
       foreach (string relative in new[] { @"Microsoft\WinGet\Links\codex.exe", @"Dalritra\AppCenter\Tools\Codex\codex.exe" }) {
-        var local_target = Executable(app, Path.Combine(local, relative), null);
-        if (local_target != null) return local_target;
+        var target = Executable(app, Path.Combine(local, relative), null);
+        if (target != null) return target;
       }
       foreach (string entry in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)) {
         string dir = entry.Trim().Trim('"');
